@@ -1,0 +1,40 @@
+#pragma warning disable 0626
+
+namespace ZenneVik {
+
+	public sealed class PDFForms: System.IDisposable {
+
+		internal PerlRuntime.SV	__SeLF;
+		internal System.Runtime.InteropServices.GCHandle __sElf;
+
+		internal PDFForms(object self, __PureProxy ignored) {
+			__SeLF = (PerlRuntime.SV) self;
+			__sElf = System.Runtime.InteropServices.GCHandle.Alloc(__SeLF);
+		}
+
+		static PDFForms() {
+			__perl.Interp.eval("*ZenneVik::PDFForms::new = sub {bless {} => 'ZenneVik::PDFForms'} unless defined &ZenneVik::PDFForms::new");
+		}
+
+		public void Dispose() {
+			Dispose(true);// cleanup managed and unmanaged resources.
+			System.GC.SuppressFinalize(this);// we took care of business and do not need finalization
+		}
+		~PDFForms() {// finalizer - here we cleanup unmanaged resources only.
+			Dispose(false);
+		}
+
+		public void Dispose(bool disposing) {// called from finalize and dispose
+			try {
+				lock (__perl.Interp) {
+					if (__perl.Interp.IsAlive && __SeLF != null) {
+						__SeLF.Dispose();
+						__sElf.Free();
+						__SeLF = null;
+					}
+				}
+			} catch {
+			}
+		}
+	}
+}
