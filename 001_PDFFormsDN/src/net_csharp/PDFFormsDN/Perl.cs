@@ -7,3 +7,6 @@ internal class __perl {
     }
 
 }
+
+internal class __PureProxy {
+}
