@@ -12,6 +12,21 @@ namespace ZenneVik {
 			__sElf = System.Runtime.InteropServices.GCHandle.Alloc(__SeLF);
 		}
 
+		public PDFForms() : this(__new(), null) {
+		}
+
+		private static object __new() {
+			lock (__perl.Interp) {
+				System.Exception e;
+				__perl.Interp.pushmark();
+				__perl.Interp.pushstr("ZenneVik::PDFForms");
+				PerlRuntime.SV sv = __perl.Interp.callsv(true, "new", "ZenneVik::PDFForms", out e);
+				if (e != null)
+					throw e;
+				return sv;
+			}
+		}
+
 		static PDFForms() {
 			__perl.Interp.eval("*ZenneVik::PDFForms::new = sub {bless {} => 'ZenneVik::PDFForms'} unless defined &ZenneVik::PDFForms::new");
 		}
