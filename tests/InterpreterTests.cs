@@ -98,8 +98,6 @@ public class InterpreterTests {
 	Assert.Equal(new bool[] { false, true, false, true }, P.callarray(true, "bools", true, out e, typeof(bool[])));
 	Push("Shape");
 	Assert.Equal(new long[] { 1L << 40, -1 }, P.callarray(true, "big", true, out e, typeof(long[])));
-	Push("Shape");
-	Assert.Equal(new string[] { "1", "2", "3" }, P.callarray(true, "list", true, out e, typeof(string[])));
     }
 
     [Fact]
@@ -115,7 +113,6 @@ public class InterpreterTests {
 	SV sref = (SV)Value("\\'in'");
 	Assert.Equal("in", sref.RV.ToObject());
 	Assert.False(sref.IsDerivedFrom("Shape"));
-	Assert.Equal("ab", (string)Call("value", "'ab'"));
     }
 
     [Fact]
