@@ -403,8 +403,7 @@ int callobj(int perl, int method, const char *sub, int *err) {
 	return callarray(perl, method, sub, 0, err);
 }
 
-static void push(int perl, SV *sv) {
-	ENTER_PERL(perl);
+static void push(pTHX_ SV *sv) {
 	dSP;
 	XPUSHs(sv);
 	PUTBACK;
@@ -417,27 +416,27 @@ void pushmark(int perl) {
 	PUTBACK;
 }
 
-void pushstr(int perl, BSTR s) { ENTER_PERL(perl); push(perl, from_utf16(aTHX_ s, s ? ((uint32_t *)s)[-1] / 2 : 0)); }
-void pushgch(int perl, intptr_t gch) { ENTER_PERL(perl); push(perl, wrapper(aTHX_ gch)); }
-void pushsv(int perl, int sv) { ENTER_PERL(perl); push(perl, SvREFCNT_inc(tab[sv].sv)); }
-void pushnull(int perl) { ENTER_PERL(perl); push(perl, newSV(0)); }
-void pushBoolean(int perl, int b) { ENTER_PERL(perl); push(perl, newSVsv(b ? &PL_sv_yes : &PL_sv_no)); }
-void pushChar(int perl, int ch) { ENTER_PERL(perl); uint16_t c = ch; push(perl, from_utf16(aTHX_ &c, 1)); }
-void pushDouble(int perl, double d) { ENTER_PERL(perl); push(perl, newSVnv(d)); }
-void pushSingle(int perl, float f) { ENTER_PERL(perl); push(perl, newSVnv(f)); }
-void pushSByte(int perl, int8_t i) { ENTER_PERL(perl); push(perl, newSViv(i)); }
-void pushInt16(int perl, int16_t i) { ENTER_PERL(perl); push(perl, newSViv(i)); }
-void pushInt32(int perl, int32_t i) { ENTER_PERL(perl); push(perl, newSViv(i)); }
-void pushInt64(int perl, int64_t i) { ENTER_PERL(perl); push(perl, newSViv(i)); }
-void pushByte(int perl, uint8_t i) { ENTER_PERL(perl); push(perl, newSVuv(i)); }
-void pushUInt16(int perl, uint16_t i) { ENTER_PERL(perl); push(perl, newSVuv(i)); }
-void pushUInt32(int perl, uint32_t i) { ENTER_PERL(perl); push(perl, newSVuv(i)); }
-void pushUInt64(int perl, uint64_t i) { ENTER_PERL(perl); push(perl, newSVuv(i)); }
+void pushstr(int perl, BSTR s) { ENTER_PERL(perl); push(aTHX_ from_utf16(aTHX_ s, s ? ((uint32_t *)s)[-1] / 2 : 0)); }
+void pushgch(int perl, intptr_t gch) { ENTER_PERL(perl); push(aTHX_ wrapper(aTHX_ gch)); }
+void pushsv(int perl, int sv) { ENTER_PERL(perl); push(aTHX_ SvREFCNT_inc(tab[sv].sv)); }
+void pushnull(int perl) { ENTER_PERL(perl); push(aTHX_ newSV(0)); }
+void pushBoolean(int perl, int b) { ENTER_PERL(perl); push(aTHX_ newSVsv(b ? &PL_sv_yes : &PL_sv_no)); }
+void pushChar(int perl, int ch) { ENTER_PERL(perl); uint16_t c = ch; push(aTHX_ from_utf16(aTHX_ &c, 1)); }
+void pushDouble(int perl, double d) { ENTER_PERL(perl); push(aTHX_ newSVnv(d)); }
+void pushSingle(int perl, float f) { ENTER_PERL(perl); push(aTHX_ newSVnv(f)); }
+void pushSByte(int perl, int8_t i) { ENTER_PERL(perl); push(aTHX_ newSViv(i)); }
+void pushInt16(int perl, int16_t i) { ENTER_PERL(perl); push(aTHX_ newSViv(i)); }
+void pushInt32(int perl, int32_t i) { ENTER_PERL(perl); push(aTHX_ newSViv(i)); }
+void pushInt64(int perl, int64_t i) { ENTER_PERL(perl); push(aTHX_ newSViv(i)); }
+void pushByte(int perl, uint8_t i) { ENTER_PERL(perl); push(aTHX_ newSVuv(i)); }
+void pushUInt16(int perl, uint16_t i) { ENTER_PERL(perl); push(aTHX_ newSVuv(i)); }
+void pushUInt32(int perl, uint32_t i) { ENTER_PERL(perl); push(aTHX_ newSVuv(i)); }
+void pushUInt64(int perl, uint64_t i) { ENTER_PERL(perl); push(aTHX_ newSVuv(i)); }
 
 void pushDecimal(int perl, DECIMAL d) {
 	ENTER_PERL(perl);
 	NV nv = ((NV)d.hi * 18446744073709551616.0 + (NV)d.lo) / pow(10.0, d.scale);
-	push(perl, newSVnv(d.sign ? -nv : nv));
+	push(aTHX_ newSVnv(d.sign ? -nv : nv));
 }
 
 void decref(int perl, int sv) { hfree(sv); }
