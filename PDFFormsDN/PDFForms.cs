@@ -4,12 +4,12 @@ namespace ZenneVik {
 
 	public sealed class PDFForms: System.IDisposable {
 
-		internal PerlRuntime.SV	__SeLF;
-		internal System.Runtime.InteropServices.GCHandle __sElf;
+		internal PerlRuntime.SV	__self;
+		internal System.Runtime.InteropServices.GCHandle __selfHandle;
 
 		internal PDFForms(object self, __PureProxy ignored) {
-			__SeLF = (PerlRuntime.SV) self;
-			__sElf = System.Runtime.InteropServices.GCHandle.Alloc(__SeLF);
+			__self = (PerlRuntime.SV) self;
+			__selfHandle = System.Runtime.InteropServices.GCHandle.Alloc(__self);
 		}
 
 		public PDFForms() : this(__new(), null) {
@@ -42,10 +42,10 @@ namespace ZenneVik {
 		public void Dispose(bool disposing) {// called from finalize and dispose
 			try {
 				lock (__perl.Interp) {
-					if (__perl.Interp.IsAlive && __SeLF != null) {
-						__SeLF.Dispose();
-						__sElf.Free();
-						__SeLF = null;
+					if (__perl.Interp.IsAlive && __self != null) {
+						__self.Dispose();
+						__selfHandle.Free();
+						__self = null;
 					}
 				}
 			} catch {

@@ -7,9 +7,9 @@ public class PDFFormsTests {
     public void NewMakesThePerlObjectAndDisposeFreesIt() {
 	__perl.Interp.eval("sub ZenneVik::PDFForms::DESTROY { $ZenneVik::freed++ } $ZenneVik::freed = 0");
 	PDFForms forms = new PDFForms();
-	Assert.True(forms.__SeLF.IsDerivedFrom("ZenneVik::PDFForms"));
+	Assert.True(forms.__self.IsDerivedFrom("ZenneVik::PDFForms"));
 	forms.Dispose();
-	Assert.Null(forms.__SeLF);
+	Assert.Null(forms.__self);
 	forms.Dispose();
 	__perl.Interp.eval("$ZenneVik::freed == 1 or die 'not freed'");
     }
