@@ -214,7 +214,7 @@ private static extern long sv_2i64_(int perl, int sv);
 	if(n < 0) return null;
 	Type t2 = t.GetElementType();
 	Array array = Array.CreateInstance(t2, n);
-	ToObject ToO = t2.IsArray ? null : SV.GetToObjectDelegate(t2);
+	ToObject to = t2.IsArray ? null : SV.GetToObjectDelegate(t2);
 	bool isenum = t2.IsSubclassOf(typeof(Enum));
 	for(int i=0;i<n;++i) {
 	    object o2;
@@ -222,7 +222,7 @@ private static extern long sv_2i64_(int perl, int sv);
 	    if(t2.IsArray)
 		o2 = ToArray(t2, sv.ToObject());
 	    else {
-		o2 = ToO(sv);
+		o2 = to(sv);
 		if(isenum)
 		    o2 = convert(t2, o2);
 	    }
@@ -632,9 +632,9 @@ private static extern long sv_2i64_(int perl, int sv);
     public object call(int x, int o_, int method_, int args_, ref int e,
 	    ref int rt) {
 	try {
-	    GCHandle o2 = (GCHandle)(IntPtr)o_;
-	    object o3 = o2.Target;
-	    return call(o3, o3.GetType(), method_, args_, ref e, ref rt);
+	    GCHandle gch = (GCHandle)(IntPtr)o_;
+	    object o = gch.Target;
+	    return call(o, o.GetType(), method_, args_, ref e, ref rt);
 	}
 	catch(Exception e2) {
 	    e = (int)(IntPtr)GCHandle.Alloc(e2);
