@@ -218,7 +218,7 @@ private static extern long sv_2i64_(int perl, int sv);
 	bool isenum = t2.IsSubclassOf(typeof(Enum));
 	for(int i=0;i<n;++i) {
 	    object o2;
-	    SV sv = (SV)a[i];
+	    SV sv = a[i];
 	    if(t2.IsArray)
 		o2 = ToArray(t2, sv.ToObject());
 	    else {
@@ -526,7 +526,7 @@ private static extern long sv_2i64_(int perl, int sv);
 	object[] o = new object[av.Count];
 	types = new Type[av.Count];
 	for(int i=0;i<o.Length;++i) {
-	    SV sv = (SV)av[i];
+	    SV sv = av[i];
 	    types[i] = sv.GetNullType();
 	    if(types[i] == null) {
 		o[i] = sv.ToObject();
